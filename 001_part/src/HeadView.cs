@@ -836,6 +836,7 @@ public class HeadView : MVRScript
     public void OnDisable()
     {
         Release();
+        if (_activeJSON != null && _activeJSON.val) SetStatus("Disabled. Camera and previous settings restored.");
         // valNoCallback avoids a second Release through SetActive.
         if (_activeJSON != null) _activeJSON.valNoCallback = false;
     }
