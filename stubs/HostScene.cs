@@ -74,7 +74,8 @@ public class HostScene
         headCollider = New("HeadCollider", camera.transform, Vector3.zero);
         UserPreferences.singleton.headCollider = headCollider.AddComponent<Collider>();
 
-        // The HUD: the monitor anchor hangs from the monitor camera; one HUD slot, and two followers.
+        // The HUD: the monitor anchor hangs from the monitor camera; one HUD slot, a follower, and a
+        // locked follower on the HUD itself.
         controller.MonitorUIAnchor = New("MonitorUIAnchor", controller.MonitorCenterCamera.transform, Vector3.zero).transform;
         controller.MonitorUIAttachPoint = New("MonitorUIAttachPoint", controller.MonitorUIAnchor, Vector3.zero).transform;
         controller.mainHUDAttachPoint = New("MainHUDAttachPoint", rig, new Vector3(0f, 1.2f, 0.5f)).transform;
@@ -83,7 +84,7 @@ public class HostScene
         slot.reference = New("AnchorPoint", controller.mainHUD, new Vector3(0.2f, -0.1f, 0f)).transform;
         follower = Add<MoveAndRotateAsHUDAnchor>("HUDFollower");
         follower.Offset = new Vector3(0f, 0.05f, 0f);
-        lockedFollower = Add<MoveAndRotateAsHUDAnchor>("LockedHUDFollower");
+        lockedFollower = Add<MoveAndRotateAsHUDAnchor>("LockedHUDFollower", controller.mainHUD);
         lockedFollower.lockWorldPosition = true;
         lockedFollower.transform.position = new Vector3(1f, 1f, 1f);
 

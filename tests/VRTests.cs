@@ -93,15 +93,17 @@ public class VRTests
     }
 
     [Fact]
-    public void Oculus_RebindsAnAxisOnlyIfStillUnbound()
+    public void Oculus_RebindsOnlyRightStickYAxesThatAreStillUnbound()
     {
         var scene = WithPlugin("ovr");
         var sc = scene.controller;
         sc.navigationUpAxis = Axis.RightStickY;
         scene.SetToggle("Active", true);
         sc.navigationUpAxis = Axis.LeftStickY;
+        sc.navigationSideAxis = Axis.None;
         scene.SetToggle("Active", false);
         Assert.Equal(Axis.LeftStickY, sc.navigationUpAxis);
+        Assert.Equal(Axis.None, sc.navigationSideAxis);
         Assert.Equal(Axis.RightStickY, sc.navigationForwardAxis);
     }
 }
