@@ -17,9 +17,7 @@ public class DesktopTests
 
         var other = WithPlugin("desktop", "Empty");
         Assert.Equal("Add this plugin to a Person atom.", other.Status);
-        other.SetToggle("Active", true);
-        Assert.Equal("Could not enable: The plugin must be attached to a Person.", other.Status);
-        Assert.False(IsActive(other));
+        Refused(other, "Could not enable: The plugin must be attached to a Person.");
     }
 
     [Fact]
@@ -52,10 +50,7 @@ public class DesktopTests
     {
         var scene = WithPlugin();
         scene.plugin.enabled = false;
-        scene.SetToggle("Active", true);
-        Assert.Equal("First enable the plugin itself in the Plugins list.", scene.Status);
-        Assert.False(IsActive(scene));
-        Assert.True(scene.head.physicsEnabled);
+        Refused(scene, "First enable the plugin itself in the Plugins list.");
     }
 
     [Fact]

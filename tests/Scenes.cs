@@ -25,6 +25,15 @@ static class Scenes
 
     public static bool IsActive(HostScene scene) { return scene.plugin.GetBoolJSONParam("Active").val; }
 
+    // Turning Active on fails with status, and leaves Active off and the head untouched.
+    public static void Refused(HostScene scene, string status)
+    {
+        scene.SetToggle("Active", true);
+        Assert.Equal(status, scene.Status);
+        Assert.False(IsActive(scene));
+        Assert.True(scene.head == null || scene.head.physicsEnabled);
+    }
+
     public static void Near(Vector3 expected, Vector3 actual)
     {
         Assert.True((expected - actual).magnitude < 1e-3f, "expected " + expected + ", got " + actual);

@@ -52,10 +52,7 @@ public class VRTests
     {
         var scene = WithPlugin("openvr");
         scene.controller.viveObjectRight = null;
-        scene.SetToggle("Active", true);
-        Assert.Equal("Could not enable: The native right SteamVR controller was not found.", scene.Status);
-        Assert.False(IsActive(scene));
-        Assert.True(scene.head.physicsEnabled);
+        Refused(scene, "Could not enable: The native right SteamVR controller was not found.");
     }
 
     [Fact]
