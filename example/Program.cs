@@ -103,10 +103,7 @@ public static class Program
                 .Where(i => !scene.skin.materialsEnabled[i] || !scene.skin.dazMesh.materialsEnabled[i])
                 .Select(i => scene.skin.materialNames[i]);
             Console.WriteLine("hidden skin slots: " + string.Join(", ", hiddenSlots));
-            var hiddenItems = scene.Items.Where(item => item.GetComponentsInChildren<Renderer>(true).Any(r => !r.enabled) ||
-                item.GetComponentsInChildren<DAZSkinWrap>(true).Any(p => p.renderSuspend) ||
-                item.GetComponentsInChildren<DAZMesh>(true).Any(p => p.renderSuspend));
-            Console.WriteLine("hidden items: " + string.Join(", ", hiddenItems.Select(i => i.uid)) + "; switched off: " +
+            Console.WriteLine("hidden items: " + string.Join(", ", scene.HiddenItems()) + "; switched off: " +
                 string.Join(", ", scene.Items.Where(i => !i.active).Select(i => i.uid)));
         }
         Console.WriteLine("camera rig: " + Pose(sc.navigationRig) + "; camera " + Pose(scene.camera.transform) +

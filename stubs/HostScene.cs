@@ -241,6 +241,14 @@ public class HostScene
         get { return geometry.hairItems.Cast<DAZDynamicItem>().Concat(geometry.clothingItems).ToArray(); }
     }
 
+    // The items the user cannot see: a part's renderer off, or its skin wrap or mesh suspended.
+    public IEnumerable<string> HiddenItems()
+    {
+        return Items.Where(item => item.GetComponentsInChildren<Renderer>(true).Any(r => !r.enabled) ||
+            item.GetComponentsInChildren<DAZSkinWrap>(true).Any(w => w.renderSuspend) ||
+            item.GetComponentsInChildren<DAZMesh>(true).Any(m => m.renderSuspend)).Select(item => item.uid);
+    }
+
     // Where the user holds the right stick, on whichever VR system is in use.
     public void SetRightStick(float x, float y)
     {

@@ -66,9 +66,6 @@ static class Scenes
 
     public static string HiddenItems(HostScene scene)
     {
-        return string.Join(",", scene.Items.Where(item =>
-            item.GetComponentsInChildren<Renderer>(true).Any(r => !r.enabled) ||
-            item.GetComponentsInChildren<DAZSkinWrap>(true).Any(w => w.renderSuspend) ||
-            item.GetComponentsInChildren<DAZMesh>(true).Any(m => m.renderSuspend)).Select(item => item.uid));
+        return string.Join(",", scene.HiddenItems());
     }
 }
