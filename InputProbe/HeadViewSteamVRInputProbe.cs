@@ -122,7 +122,7 @@ public class InputProbeMap : SteamVR_Action_Vector2_Source_Map {
     }
     protected override SteamVR_Action_Vector2_Source GetSourceElementForIndexer(
         SteamVR_Input_Sources input) {
-        return input == SteamVR_Input_Sources.RightHand ? (SteamVR_Action_Vector2_Source)Right : Left;
+        return input == SteamVR_Input_Sources.RightHand ? Right : Left;
     }
 }
 
